@@ -195,8 +195,8 @@ namespace EdgeDriverSample
             }
         }
         /// <summary>
-        /// Arguments by position: 0 employer file, 1 file loaded into JobTitles, 2 file loaded into
-        /// Reference_Numbers, 3 work-location file, 4 SleepTime, 5 ApplicationsPath, 6
+        /// Arguments by position: 0 employer file, 1 reference-number file, 2 job-title file,
+        /// 3 work-location file, 4 SleepTime, 5 ApplicationsPath, 6
         /// BehaviorChoice, 7 browser choice. Fewer than eight arguments or a non-numeric args[4]
         /// throws before the try block.
         /// </summary>
@@ -245,9 +245,6 @@ namespace EdgeDriverSample
 
             if (headless == true)
             {
-                // Replaces option with a fresh EdgeOptions, so the Edge setup starts only from the
-                // flags added in this branch.
-                option = new EdgeOptions();
                 Console.WriteLine("msedge census");
                 // Every process whose name contains msedge is killed, so the driver-launched Edge
                 // can open the user's default profile directory, which a running instance would
@@ -341,11 +338,11 @@ namespace EdgeDriverSample
                 {
                     Employer_Names.Add((EachLine));
                 }
-                foreach (string EachLine in System.IO.File.ReadLines(otherPath))
+                foreach (string EachLine in System.IO.File.ReadLines(JobtitlePath))
                 {
                     JobTitles.Add((EachLine));
                 }
-                foreach (string EachLine in System.IO.File.ReadLines(JobtitlePath))
+                foreach (string EachLine in System.IO.File.ReadLines(otherPath))
                 {
                     Reference_Numbers.Add(EachLine);
                 }
