@@ -62,10 +62,10 @@ namespace EdgeDriverSample
             if (fullCurrentVersion != prevCurVersion)
             {
                 Console.WriteLine("IncorrectVersion");
-                if (File.Exists(driverfolder + "\\*.zip"))
+                foreach (string zip in Directory.GetFiles(driverfolder, "*.zip"))
                 {
-                    File.SetAttributes(driverfolder + "\\*.zip", FileAttributes.Normal);
-                    File.Delete(driverfolder + "\\*.zip");
+                    File.SetAttributes(zip, FileAttributes.Normal);
+                    File.Delete(zip);
                 }
                 // The old driver executable has to go before extraction, because
                 // ZipFile.ExtractToDirectory without an overwrite flag throws when a target file
@@ -132,10 +132,10 @@ namespace EdgeDriverSample
             if (fullCurrentVersion != prevCurVersion)
             {
                 Console.WriteLine("IncorrectVersion");
-                if (File.Exists(driverfolder + "\\*.zip"))
+                foreach (string zip in Directory.GetFiles(driverfolder, "*.zip"))
                 {
-                    File.SetAttributes(driverfolder + "\\*.zip", FileAttributes.Normal);
-                    File.Delete(driverfolder + "\\*.zip");
+                    File.SetAttributes(zip, FileAttributes.Normal);
+                    File.Delete(zip);
                 }
                 if (File.Exists(driverfolder + "\\chromedriver-win64\\chromedriver.exe"))
                 {
