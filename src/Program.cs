@@ -413,7 +413,7 @@ namespace EdgeDriverSample
                         driver.FindElement(By.Name("form.submissionData.employerContact")).SendKeys(Employer_Names[i]);
                         driver.FindElement(By.Name("form.submissionData.jobTitle")).SendKeys(JobTitles[i]);
                     }
-                    catch (NoSuchElementException) { Console.WriteLine("NoSuchElement"); }
+                    catch (NoSuchElementException) { Console.WriteLine("NoSuchElement"); ErrorOccured = true; }
                     // The rest of the form is filled by keyboard, so the sequence depends on the
                     // exact tab order of the fields after the job title; a changed layout shifts
                     // every later keystroke.
@@ -463,7 +463,7 @@ namespace EdgeDriverSample
                         driver.FindElement(By.CssSelector(".mt-2 .box")).Click();
                         Thread.Sleep(2000 + SleepTime);//2000
                     }
-                    catch (NoSuchElementException) { Console.WriteLine("NoSuchElement"); }
+                    catch (NoSuchElementException) { Console.WriteLine("NoSuchElement"); ErrorOccured = true; }
                     int numFormErrors = 0;
                     try
                     {
@@ -521,11 +521,11 @@ namespace EdgeDriverSample
                             ((IJavaScriptExecutor)driver).ExecuteScript("window.scrollTo(0, document.body.scrollHeight);");
                             driver.FindElement(By.CssSelector(".primary .mint-button-text")).Click();
                         }
-                        catch (NoSuchElementException) { Console.WriteLine("Something went very wrong here"); }
+                        catch (NoSuchElementException) { Console.WriteLine("Something went very wrong here"); ErrorOccured = true; }
                     }
-                    // E: is printed only when the error branch above was taken. S: means no field
-                    // errors were counted at the check; the NoSuchElement catches earlier do not
-                    // set ErrorOccured.
+                    // E: is printed when the error branch above was taken or a form element was
+                    // not found. S: means the form was filled and submitted with no field errors
+                    // counted at the check.
                     if (ErrorOccured)
                     {
                         Console.WriteLine("E:" + Reference_Numbers[i]);
