@@ -545,9 +545,10 @@ namespace EdgeDriverSample
             }
             catch (NoSuchWindowException)
             {
-                // NoSuchWindowException is reported as the user having closed the browser, and the
-                // process ends with code 0.
+                // NoSuchWindowException is reported as the user having closed the browser; the
+                // driver is quit and the process ends with code 0.
                 Console.WriteLine("UserClosedEdge");
+                driver.Quit();
                 Environment.Exit(0);
                 throw;
             }
@@ -555,11 +556,12 @@ namespace EdgeDriverSample
             {
                 Console.WriteLine("SomethingWentWrong:" + e.Message);
                 // Appends a timestamped message to ApplyToMyGovErrorLog.txt under
-                // ApplicationsPath\Temp\Logs.
+                // ApplicationsPath\Temp\Logs, then closes the browser and the driver.
                 using (StreamWriter writer = File.AppendText(Path.Combine(ApplicationsPath, "Temp", "Logs", "ApplyToMyGovErrorLog.txt")))
                 {
                     writer.WriteLine(DateTime.Now.ToString() + ": " + e.Message);
                 }
+                driver.Quit();
             }
             finally
             {

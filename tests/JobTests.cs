@@ -93,6 +93,7 @@ public class JobTests
         Assert.Contains("UserClosedEdge", lines);
         Assert.DoesNotContain("S:R1", lines);
         Assert.Empty(Recorded(lines));
+        Assert.DoesNotContain(lines, l => l.StartsWith("Left running: "));
     }
 
     [Fact]
@@ -103,6 +104,7 @@ public class JobTests
         string logged = File.ReadLines(Path.Combine(folder, "apps", "Temp", "Logs", "ApplyToMyGovErrorLog.txt")).Single();
         Assert.EndsWith(": " + message, logged);
         Assert.True(DateTime.TryParse(logged.Substring(0, logged.Length - message.Length - 2), out _));
+        Assert.DoesNotContain(lines, l => l.StartsWith("Left running: "));
     }
 
     static string Application(string employer, string title, string location)
