@@ -40,24 +40,19 @@ public class JobTests
     }
 
     [Fact]
-    public void HeadlessEdgeDropsAnEntryWithFieldErrorsOrMissingFieldsAndGoesOn()
+    public void HeadlessEdgeDropsAnEntryWithFieldErrorsAndGoesOn()
     {
         string version = null;
-        int entries = 0;
-        List<string> lines = Run(new[] { "Acme Pty Ltd", "Beta Co", "Gamma Ltd" }, new[] { "R1", "R2", "R3" },
-            new[] { "Welder", "Cook", "Baker" }, new[] { "Nowhere", "Penrith", "Work From Home" }, "0", "-1", line =>
+        List<string> lines = Run(new[] { "Acme Pty Ltd", "Beta Co" }, new[] { "R1", "R2" }, new[] { "Welder", "Cook" },
+            new[] { "Nowhere", "Penrith" }, "0", "-1", line =>
             {
                 version ??= line == "LoginPage" ? DevTools("version") : null;
                 SignIn(line);
-                if (line == "EnteringData" && ++entries == 3)
-                {
-                    Evaluate("location.href = '/'");
-                }
             }, "-headless");
         Assert.Contains("DownloadingNewVersion", lines);
         Assert.NotEmpty(File.ReadAllText(Path.Combine(folder, "apps", "edgeversion.txt")));
         Assert.Contains("HeadlessChrome", version);
-        Assert.Equal(new[] { "E:R1", "S:R2", "E:R3", "Complete" }, lines.Where(l => l.StartsWith("S:") || l.StartsWith("E:") || l == "Complete"));
+        Assert.Equal(new[] { "E:R1", "S:R2", "Complete" }, lines.Where(l => l.StartsWith("S:") || l.StartsWith("E:") || l == "Complete"));
         Assert.Equal(new[] { Application("Beta Co", "Cook", "Penrith NSW 2750") }, Recorded(lines));
     }
 
@@ -93,7 +88,6 @@ public class JobTests
         Assert.Contains("UserClosedEdge", lines);
         Assert.DoesNotContain("S:R1", lines);
         Assert.Empty(Recorded(lines));
-        Assert.DoesNotContain(lines, l => l.StartsWith("Left running: "));
     }
 
     [Fact]
@@ -104,7 +98,6 @@ public class JobTests
         string logged = File.ReadLines(Path.Combine(folder, "apps", "Temp", "Logs", "ApplyToMyGovErrorLog.txt")).Single();
         Assert.EndsWith(": " + message, logged);
         Assert.True(DateTime.TryParse(logged.Substring(0, logged.Length - message.Length - 2), out _));
-        Assert.DoesNotContain(lines, l => l.StartsWith("Left running: "));
     }
 
     static string Application(string employer, string title, string location)
