@@ -203,7 +203,7 @@ namespace EdgeDriverSample
         static void Main(string[] args)
         {
             string employerNamePath = args[0];
-            string otherPath = args[1];
+            string referenceNumberPath = args[1];
             string JobtitlePath = args[2];
             string workAddressPath = args[3];
             // SleepTime is used two ways: as seconds for the implicit wait, and as extra
@@ -342,7 +342,7 @@ namespace EdgeDriverSample
                 {
                     JobTitles.Add((EachLine));
                 }
-                foreach (string EachLine in System.IO.File.ReadLines(otherPath))
+                foreach (string EachLine in System.IO.File.ReadLines(referenceNumberPath))
                 {
                     Reference_Numbers.Add(EachLine);
                 }
