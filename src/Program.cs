@@ -212,17 +212,16 @@ namespace EdgeDriverSample
             int SleepTime = Int32.Parse(args[4]);
             string ApplicationsPath = args[5];
             string BehaviorChoice = args[6];
-            bool headless = false;
+            bool useEdge = false;
 
-            // args[7] equal to "-1" sets headless, which selects the Edge branch below; any other
-            // value selects Chrome.
+            // args[7] equal to "-1" selects the Edge branch below; any other value selects Chrome.
             if (args[7] == "-1")
             {
-                headless = true;
+                useEdge = true;
             }
             else
             {
-                headless = false;
+                useEdge = false;
             }
 
             string username = Environment.GetEnvironmentVariable("USERPROFILE");
@@ -243,7 +242,7 @@ namespace EdgeDriverSample
                 }
             }//headless option 
 
-            if (headless == true)
+            if (useEdge == true)
             {
                 Console.WriteLine("msedge census");
                 // Every process whose name contains msedge is killed, so the driver-launched Edge
@@ -292,7 +291,7 @@ namespace EdgeDriverSample
                 DownloadChromeDriver(ApplicationsPath, driverfolder);
             }
             IWebDriver driver;
-            if (headless == true)
+            if (useEdge == true)
             {
                 driver = new EdgeDriver(driverfolder, option);
             }
