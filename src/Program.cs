@@ -224,7 +224,7 @@ namespace EdgeDriverSample
                 useEdge = false;
             }
 
-            string username = Environment.GetEnvironmentVariable("USERPROFILE");
+            string userProfile = Environment.GetEnvironmentVariable("USERPROFILE");
             Console.WriteLine("Args5:" + ApplicationsPath);
             // Plain concatenation, so ApplicationsPath must end with a backslash for Temp to land
             // inside it.
@@ -267,7 +267,7 @@ namespace EdgeDriverSample
                 option.AddArgument("--remote-allow-origins=*");
                 // Points Edge at the user's existing profile so the session that is already signed
                 // in is reused.
-                option.AddArgument("user-data-dir=" + username + @"\AppData\Local\Microsoft\Edge\User Data\");
+                option.AddArgument("user-data-dir=" + userProfile + @"\AppData\Local\Microsoft\Edge\User Data\");
                 option.AddArgument("no-sandbox");
                 option.AddArgument("--disable-site-isolation-trials");
                 option.AddArgument("--disable-blink-features=AutomationControlled");
@@ -302,7 +302,7 @@ namespace EdgeDriverSample
                 Console.WriteLine("2");
                 // Uses the user's own Chrome profile, for the same reason as the Edge
                 // user-data-dir.
-                options.AddArgument("--user-data-dir=" + username + @"\AppData\Local\Google\Chrome\User Data");
+                options.AddArgument("--user-data-dir=" + userProfile + @"\AppData\Local\Google\Chrome\User Data");
                 options.AddArgument("--start-maximized");
                 options.AddArgument("disable-blink-features=AutomationControlled");
                 options.AddArgument("--disable-sync");
