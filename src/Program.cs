@@ -372,7 +372,7 @@ namespace EdgeDriverSample
                         Console.WriteLine("URLNotReachable");
                     }
                 }
-                IWebElement logreg = null;
+                IWebElement manualApplicationButton = null;
                 for (int i = 0; i < Employer_Names.Count; i++) //for each available job
                 {
                     Console.WriteLine("BeginningJob:" + i);
@@ -385,7 +385,7 @@ namespace EdgeDriverSample
                         try
                         {
                             Console.WriteLine("FindingButton");
-                            logreg = driver.FindElement(By.XPath("//*[contains(text(), 'Job application (manual) ')]"));
+                            manualApplicationButton = driver.FindElement(By.XPath("//*[contains(text(), 'Job application (manual) ')]"));
                         }
                         catch (NoSuchElementException)
                         {
@@ -395,7 +395,7 @@ namespace EdgeDriverSample
                         }
                         try
                         {
-                            logreg.Click();
+                            manualApplicationButton.Click();
                             break;
                         }
                         catch (ElementClickInterceptedException) { Console.WriteLine("element not clickable right now try again"); }
