@@ -56,7 +56,7 @@ namespace EdgeDriverSample
                 filename = "edgedriver_win32.zip";
             }
             fullCurrentVersion = myFileVersionInfo.FileVersion;
-            string prevCurVersion = File.ReadAllText(tmpfolder + "edgeversion.txt").ToString();
+            string prevCurVersion = File.ReadAllText(tmpfolder + "edgeversion.txt");
             // A plain string comparison, so any difference, including an empty record, counts as
             // outdated.
             if (fullCurrentVersion != prevCurVersion)
@@ -122,13 +122,12 @@ namespace EdgeDriverSample
                 myFileVersionInfo = FileVersionInfo.GetVersionInfo("C:\\Program Files\\Google\\Chrome\\Application\\chrome.exe");
                 filename = "chromedriver_win64.zip";
             }
-            string fullCurrentVersionX = myFileVersionInfo.FileVersion;
-            fullCurrentVersion = fullCurrentVersionX;
-            string prevCurVersion = File.ReadAllText(tmpfolder + "chromeversion.txt").ToString();
+            fullCurrentVersion = myFileVersionInfo.FileVersion;
+            string prevCurVersion = File.ReadAllText(tmpfolder + "chromeversion.txt");
             // Prints the recorded version and the installed version so a mismatch can be seen in
             // the console.
             Console.WriteLine("curr:" + prevCurVersion);
-            Console.WriteLine("filecurr:" + fullCurrentVersionX);
+            Console.WriteLine("filecurr:" + fullCurrentVersion);
             if (fullCurrentVersion != prevCurVersion)
             {
                 Console.WriteLine("IncorrectVersion");
