@@ -310,7 +310,7 @@ namespace EdgeDriverSample
                 options.AddArgument("--user-data-dir=" + Environment.GetEnvironmentVariable("USERPROFILE") + @"\AppData\Local\Google\Chrome\User Data");
                 Console.WriteLine("3");
 
-                Console.WriteLine((driverfolder + @"\chromedriver-win64\"));
+                Console.WriteLine(driverfolder + @"\chromedriver-win64\");
                 // The driver folder passed here is the chromedriver-win64 subfolder that the zip
                 // extracts into.
                 driver = new ChromeDriver((driverfolder + @"\chromedriver-win64\"), options);
@@ -334,11 +334,11 @@ namespace EdgeDriverSample
                 List<string> worklocations = new List<string>(0);
                 foreach (string EachLine in System.IO.File.ReadLines(employerNamePath))
                 {
-                    Employer_Names.Add((EachLine));
+                    Employer_Names.Add(EachLine);
                 }
                 foreach (string EachLine in System.IO.File.ReadLines(JobtitlePath))
                 {
-                    JobTitles.Add((EachLine));
+                    JobTitles.Add(EachLine);
                 }
                 foreach (string EachLine in System.IO.File.ReadLines(referenceNumberPath))
                 {
